@@ -81,7 +81,17 @@ namespace GameInstaller
             progressWindow.ProgressText.Text = "ダウンロード中... " + from;
 
             var httpClient = new HttpClient();
-            var response = await httpClient.GetAsync(from);
+            HttpResponseMessage response;
+            try
+            {
+                response = await httpClient.GetAsync(from);
+            } catch (HttpRequestException e)
+            {
+                progressWindow.ProgressText.Text = "失敗";
+                MessageBox.Show(progressWindow, "ゲームファイルのダウンロードに失敗しました。\nError message: " + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                progressWindow.Close();
+                return;
+            }
             if (!response.IsSuccessStatusCode)
             {
                 progressWindow.ProgressText.Text = "失敗";
@@ -96,7 +106,7 @@ namespace GameInstaller
 
             Stream httpFile = await response.Content.ReadAsStreamAsync();
 
-            if (!Directory.Exists(to + "\\GameKaihatsubu"))
+            if (!Directory.Exists(to + "\\GameKaihatsubu\\Game"))
             {
                 // Create the directory if it does not exist
                 Console.WriteLine("Directory not found");
@@ -165,17 +175,31 @@ namespace GameInstaller
             
             
             httpFile.Seek(0, SeekOrigin.Begin);
-            httpFile.CopyTo(downFile);
-
-            downFile.Close();
+            try
+            {
+                httpFile.CopyTo(downFile);
+            } catch (IOException e)
+            {
+                progressWindow.ProgressText.Text = "失敗";
+                MessageBox.Show(progressWindow, "ゲームファイルの保存に失敗しました。\nError message: " + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                progressWindow.Close();
+                return;
+            } finally
+            {
+                downFile.Close();
+            }
 
             progressWindow.InstallProgress.Value = 66;
             progressWindow.ProgressText.Text = "解凍中... " + to;
             try
             {
                 ZipFile.ExtractToDirectory(to + "\\GameKaihatsubu\\Game\\temp.zip", to + "\\GameKaihatsubu\\Game");
-            } catch
+            } catch (Exception e)
             {
+                progressWindow.ProgressText.Text = "失敗";
+                MessageBox.Show(progressWindow, "ゲームファイルの解凍に失敗しました。\nError message: " + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                progressWindow.Close();
+                return;
             }
             File.Delete(to + "\\GameKaihatsubu\\Game\\temp.zip");
 
