@@ -62,8 +62,7 @@ namespace GameInstaller
 
             string shortcutLocation = System.IO.Path.Combine(appStartMenuPath, shortcutName + ".lnk");
             var shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-            var dynamicShell = (dynamic)shell;
-            var shortcut = (IWshRuntimeLibrary.IWshShortcut)dynamicShell.CreateShortcut(shortcutLocation);
+            var shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutLocation);
             shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(pathToExe);
             shortcut.TargetPath = pathToExe;
 
@@ -76,8 +75,7 @@ namespace GameInstaller
             Console.WriteLine(desktopPath);
             string shortcutLocation = System.IO.Path.Combine(desktopPath, shortcutName + ".lnk");
             var shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-            var dynamicShell = (dynamic)shell;
-            var shortcut = (IWshRuntimeLibrary.IWshShortcut)dynamicShell.CreateShortcut(shortcutLocation);
+            var shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutLocation);
             shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(pathToExe);
             shortcut.TargetPath = pathToExe;
 
